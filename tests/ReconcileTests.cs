@@ -8,6 +8,7 @@ using Xunit;
 
 public class ReconcileTests : IDisposable
 {
+	const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
 	static readonly string ExportFile = System.IO.Path.GetTempPath()+"peachtree_cash_receipts.xml";
 	string company = System.IO.Path.GetTempFileName();
 	MForm form;
@@ -46,7 +47,7 @@ public class ReconcileTests : IDisposable
 
 	T Field<T>(string name)
 	{
-		return (T)typeof(MForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+		return (T)typeof(MForm).GetField(name, Hidden).GetValue(form);
 	}
 
 	void Click(string text)
@@ -56,7 +57,7 @@ public class ReconcileTests : IDisposable
 
 	static void Enter(TextBox box)
 	{
-		typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+		typeof(Control).GetMethod("OnKeyPress", Hidden)
 			.Invoke(box, new object[] { new KeyPressEventArgs('\r') });
 	}
 
@@ -160,7 +161,7 @@ public class ReconcileTests : IDisposable
 		Load("10200");
 		Company("1, 10200, -6.00");
 		CheckBox export = form.Controls.OfType<CheckBox>().First();
-		typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+		typeof(Control).GetMethod("OnClick", Hidden)
 			.Invoke(export, new object[] { EventArgs.Empty });
 		Assert.False(export.Checked);
 		Load("10200");
@@ -280,7 +281,7 @@ public class ReconcileTests : IDisposable
 	{
 		Company("1, 10200, -5.00");
 		Open();
-		typeof(MForm).GetMethod("ProcessDialogKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+		typeof(MForm).GetMethod("ProcessDialogKey", Hidden)
 			.Invoke(form, new object[] { Keys.Q | Keys.Alt });
 		Assert.True(form.IsDisposed);
 	}
