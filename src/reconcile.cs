@@ -535,7 +535,13 @@ class MForm : System.Windows.Forms.Form
         System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(fs, System.Xml.XmlNodeType.Document, xmlPC);
 		reader.XmlResolver = null;
 		System.Xml.XmlDocument d = new System.Xml.XmlDocument();
-		d.Load(reader);
+		try {
+			d.Load(reader);
+		} finally {
+			// The document is held in memory once loaded, so the file is closed here, also when
+			// the load fails, and is never left locked for the next export or load.
+			fs.Close();
+		}
 		allnodes = d.DocumentElement.ChildNodes;
 		list.Items.Clear();
 		receipts.Clear();
@@ -558,7 +564,6 @@ class MForm : System.Windows.Forms.Form
 				}
 			}
 		}
-		fs.Close();
 		// Sorting must happen before the rows are added to the list, so that row n matches
 		// receipts[n].
 		receipts.Sort();

@@ -170,6 +170,14 @@ public class ReconcileTests : IDisposable
 		System.IO.File.Delete(ExportFile);
 		Load("10200");
 		Assert.Equal(new[] { "cannot read input file." }, Solutions());
+
+		System.IO.File.WriteAllText(ExportFile, "<Cash_Receipts><Receipt>");
+		Assert.ThrowsAny<System.Xml.XmlException>(() => Load("10200"));
+		typeof(Control).GetMethod("OnClick", Hidden)
+			.Invoke(export, new object[] { EventArgs.Empty });
+		Load("10200");
+		Assert.Empty(Solutions());
+		Assert.Equal(new[] { "6.00 " + Day(1) }, Rows());
 	}
 
 	// Search for a deposit
