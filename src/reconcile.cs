@@ -557,10 +557,10 @@ class MForm : System.Windows.Forms.Form
 				// The exported total is negated, and only entries that are positive after negation
 				// are kept, stored as whole cents. Truncation in the double-to-int conversion can
 				// drop a cent.
-				double d46 = -Convert.ToDouble(node1["Total_Paid_On_Invoices"].InnerText);
-				if (d46 > 0) {
+				double amount = -Convert.ToDouble(node1["Total_Paid_On_Invoices"].InnerText);
+				if (amount > 0) {
 					// ToFileTime gives FILETIME ticks, the unit that DayWindow uses.
-					receipts.Add(new receipts_class(Convert.ToInt32(d46*100), Convert.ToDateTime(node1["Date"].InnerText).ToFileTime()));
+					receipts.Add(new receipts_class(Convert.ToInt32(amount*100), Convert.ToDateTime(node1["Date"].InnerText).ToFileTime()));
 				}
 			}
 		}
@@ -568,9 +568,9 @@ class MForm : System.Windows.Forms.Form
 		// receipts[n].
 		receipts.Sort();
 		foreach (receipts_class r in receipts) {
-			double d46 = r.amount;
-			d46 /= 100;
-			System.Windows.Forms.ListViewItem lvi = new System.Windows.Forms.ListViewItem(d46.ToString("F2"));
+			double amount = r.amount;
+			amount /= 100;
+			System.Windows.Forms.ListViewItem lvi = new System.Windows.Forms.ListViewItem(amount.ToString("F2"));
 			lvi.SubItems.Add(DateTime.FromFileTime(r.date).ToString("d"));
 			list.Items.Add(lvi);
 		}
