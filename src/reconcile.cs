@@ -398,7 +398,7 @@ class MForm : System.Windows.Forms.Form
 		public int Window;
 		public long DayWindow;
 		public List<int[]> my_found_list;
-		public double d;
+		public double elapsed_seconds;
 		public void search() {
 			int i, j, k;
 			bool[] ib = new bool[Window];
@@ -465,7 +465,7 @@ class MForm : System.Windows.Forms.Form
 					Array.Sort(my_found_list[my_found_list.Count-1]);
 				}
 			}
-			d = DateTime.Now.Subtract(st).TotalSeconds;
+			elapsed_seconds = DateTime.Now.Subtract(st).TotalSeconds;
 		}
 	}
 
