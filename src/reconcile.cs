@@ -298,9 +298,9 @@ class MForm : System.Windows.Forms.Form
 		list.SelectedItems.Clear();
 		this.Refresh();
 		int Target;
-		// This is one day in FILETIME ticks (100 ns each): 86,400,000 ms times 10,000 ticks per
-		// ms. receipts_class.date is stored in the same unit.
-		long DayWindow = 24L*60*60*1000*10000;
+		// This is one day in FILETIME ticks, which are 100 ns each like TimeSpan ticks.
+		// receipts_class.date is stored in the same unit.
+		long DayWindow = TimeSpan.TicksPerDay;
 		try {
 			double d = Convert.ToDouble(amountbox.Text);
 			// The small bias stops a value such as 0.29 from truncating to 0.28, because 0.29*100
